@@ -236,9 +236,8 @@ namespace Dyno
                         p = tmpports[i].Substring(j, 1);
                         if (!ValueIsInteger(p))
                         {
-                            // After Remove the next character shifts to index j and is skipped, so
-                            // two adjacent non-digits leave one behind and ToInt32 then throws.
                             tmpports[i] = tmpports[i].Remove(j, 1);
+                            j--;
                         }
                     }
                     tmpnumbers[i] = System.Convert.ToInt32(tmpports[i]);
@@ -264,10 +263,7 @@ namespace Dyno
                     }
                 }
 
-                // ports and numbers are sorted separately, and ports sort as text, so "COM10"
-                // precedes "COM2" and the two arrays need not stay aligned.
-                System.Array.Sort(ports);
-                System.Array.Sort(numbers);
+                System.Array.Sort(numbers, ports);
 
                 rk.Close();
 
