@@ -19,7 +19,7 @@ namespace DictionaryOnFile
                     {
                         string[] txt;
 
-                        txt = line.Split('>');
+                        txt = line.Split(new char[] { '>' }, 2);
                         if (txt.Length > 1)
                         {
                             // A later line with the same key replaces the earlier value.

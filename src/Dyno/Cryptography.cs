@@ -95,6 +95,7 @@ namespace Dyno
                 int dim1;
                 int y;
                 line = file.ReadLine();
+                file.Close();
                 line = Decrypt(line);
                 dim = line.Length;
                 dim1 = 0;
@@ -130,7 +131,7 @@ namespace Dyno
                         string dd4 = line.Substring(7, 2);
                         int diff = ((Convert.ToInt32("0x" + dd3, 16)) / 16);
 
-                        if (dd2 == "02")
+                        if (dd4 == "02")
                             dim1 = Convert.ToInt32("0x" + dd3, 16);
 
                         else

@@ -479,7 +479,7 @@ namespace Dyno
 							return C_Error;
 						}
 
-                        if (answeR == false && dim_rBuf != RdLen)
+                        if (answeR == false || dim_rBuf != RdLen)
 						{
                             answer = C_Error;
 						}

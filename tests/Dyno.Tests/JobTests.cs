@@ -81,9 +81,9 @@ namespace Dyno.Tests
             {
                 string output;
                 byte[] image = Enumerable.Repeat((byte)0xFF, 0x8000).ToArray();
-                for (int i = 0; i < 0x900; i++)
+                for (int i = 0; i < 0x902; i++)
                     image[i] = (byte)(i * 7 + i / 256);
-                File.WriteAllBytes(Path.Combine(b.Dir, "fw.hex"), HexFile(image, 0x900));
+                File.WriteAllBytes(Path.Combine(b.Dir, "fw.hex"), HexFile(image, 0x902));
                 b.Unit("COM3 " + device + " --flash flash.bin");
 
                 Assert.Equal(RetCodes.RET__OK, b.Run("update 3 " + device + " " + ecu + " fw.hex", out output));
@@ -112,13 +112,14 @@ namespace Dyno.Tests
         static byte[] HexFile(byte[] data, int length)
         //********************************************************************
         {
-            // Intel HEX records of 16 bytes with LF line ends, every byte XOR AA as Cryptography reads it.
+            // Intel HEX records of 16 bytes (the last one shorter) with LF line ends, every byte XOR AA as Cryptography reads it.
             StringBuilder hex = new StringBuilder();
             for (int a = 0; a < length; a += 16)
             {
-                int sum = 16 + (a >> 8) + (a & 0xFF);
-                hex.AppendFormat(":10{0:X4}00", a);
-                for (int i = a; i < a + 16; i++)
+                int n = Math.Min(16, length - a);
+                int sum = n + (a >> 8) + (a & 0xFF);
+                hex.AppendFormat(":{0:X2}{1:X4}00", n, a);
+                for (int i = a; i < a + n; i++)
                 {
                     hex.Append(data[i].ToString("X2"));
                     sum += data[i];
