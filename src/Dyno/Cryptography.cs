@@ -29,7 +29,7 @@ namespace Dyno
             {
                 // crypt value
                 string BinValue = ToBinary(value);
-                BinValue = Flush(BinValue);
+                BinValue = Reorder(BinValue);
                 // crypt value post
 
                 // make striped seed
@@ -122,35 +122,32 @@ namespace Dyno
                             Array.Copy(dummyFlash, Flash, dummyFlash.Length);
                             return true;
                         }
-                        string dd1 = line.Substring(line.Length - 2);
-                        string dd2 = line.Substring(1, 2);
                         line = line.Substring(0, line.Length - 2);
 
-                        string dd3 = "";
-                        dd3 = line.Substring(3, 4);
-                        string dd4 = line.Substring(7, 2);
-                        int diff = ((Convert.ToInt32("0x" + dd3, 16)) / 16);
+                        string addressHex = line.Substring(3, 4);
+                        string recordType = line.Substring(7, 2);
+                        int diff = Convert.ToInt32("0x" + addressHex, 16) / 16;
 
-                        if (dd4 == "02")
-                            dim1 = Convert.ToInt32("0x" + dd3, 16);
+                        if (recordType == "02")
+                            dim1 = Convert.ToInt32("0x" + addressHex, 16);
 
                         else
                         {
-                            if (dd4 == "00")
+                            if (recordType == "00")
                             {
                                 line = line.Substring(9, line.Length - 9);
-                                int maxlen = int.Parse(dd3, NumberStyles.HexNumber);
+                                int address = int.Parse(addressHex, NumberStyles.HexNumber);
 
-                                if (maxlen == 0)
+                                if (address == 0)
                                     dim1 = 0;
                                 else
-                                    dim1 = maxlen;
+                                    dim1 = address;
                                 while (line.Length != 0)
                                 {
-                                    string dd5 = line.Substring(0, 2);
-                                    val += int.Parse(dd5, NumberStyles.HexNumber);
+                                    string dataByte = line.Substring(0, 2);
+                                    val += int.Parse(dataByte, NumberStyles.HexNumber);
                                     line = line.Substring(2, line.Length - 2);
-                                    dummyFlash[dim1] = dd5;
+                                    dummyFlash[dim1] = dataByte;
                                     dim1 = dim1 + 1;
                                 }
                             }
@@ -193,7 +190,7 @@ namespace Dyno
             return RetVal;
         }
 
-        private string Flush(string value)
+        private string Reorder(string value)
         {
             try
             {

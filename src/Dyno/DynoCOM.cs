@@ -16,7 +16,7 @@ namespace Dyno
         private const int C_Error = 1;
         private const int C_CheckSum = 4;
         private const int C_Error_set = 7;
-        private const int C_no_hidd = 9;
+        private const int C_no_port = 9;
         private const int C_Error_buffer = 10;
 
 
@@ -47,14 +47,14 @@ namespace Dyno
             }
         }
 
-        public int CMD_Upgrade(ref int hidd, int TimeOut)
+        public int CMD_Upgrade(ref int ComP, int TimeOut)
         {
             int val, rval;
             int[] ccBuf = new int[1];
 
             if (DataFlash.Length == 0)
             { return C_Error_buffer; }
-            val = SetTimeOut(hidd, ref TimeOut);
+            val = SetTimeOut(ComP, ref TimeOut);
             if (val != 1)
                 return val;
             val = 0;
@@ -71,7 +71,7 @@ namespace Dyno
                 rval = 0;
                 ccBuf = new int[1];
                 int[] Payload1 = { cAA, 0x20, c55, 0x1F };
-                if (WriteReport(hidd, Payload1, Payload1.Length) == false)
+                if (WriteReport(ComP, Payload1, Payload1.Length) == false)
                     return C_Error;
                 try
                 {
@@ -108,12 +108,12 @@ namespace Dyno
 		}
 		
 
-		public int CMD_UpgradeAT32_send_page_DYRA(ref int hidd, int TimeOut, int page,ref bool lastpage)
+		public int CMD_UpgradeAT32_send_page_DYRA(ref int ComP, int TimeOut, int page,ref bool lastpage)
 		{
-			int jack,val, rval;
+			int key,val, rval;
 			int[] Payload = new int[131];
 
-            val = SetTimeOut(hidd, ref TimeOut);
+            val = SetTimeOut(ComP, ref TimeOut);
             if (val != 1)
                 return val;
             val = 0;
@@ -132,9 +132,9 @@ namespace Dyno
                 catch
                 {
                 }
-                jack = Crypt.MakeKey();
-                Payload[0] = jack;
-                Crypt.Crypt(0 + page_r, jack);
+                key = Crypt.MakeKey();
+                Payload[0] = key;
+                Crypt.Crypt(0 + page_r, key);
                 Payload[1] = page_r;
 
                 ccx = page_r;
@@ -148,7 +148,7 @@ namespace Dyno
                 ccx = int.Parse(ccx.ToString()) % 256;
                 Payload[0x80 + 2] = Convert.ToInt32(ccx);
 
-                WriteReport(hidd, Payload, Payload.Length);
+                WriteReport(ComP, Payload, Payload.Length);
 
                 if (page_r != 0xF8)
                 {
@@ -328,7 +328,7 @@ namespace Dyno
             return false;
 		}
 		
-		public bool WriteReport( int Hidd, int[] Buf, int Len)
+		public bool WriteReport( int ComNumber, int[] Buf, int Len)
 		{
 			byte[] Buf2;
 			
@@ -341,7 +341,7 @@ namespace Dyno
 					{
 						Buf2[c] = Convert.ToByte(Buf[c]);
 					}
-					return Com.Write(Hidd, Buf2, Len);
+					return Com.Write(ComNumber, Buf2, Len);
 				}
 				catch
 				{
@@ -402,12 +402,12 @@ namespace Dyno
 				try
 				{
 					if (COMOpen(ComP) == false)
-						return C_no_hidd;
+						return C_no_port;
 					if (ComP == 0)
-						return C_no_hidd;
+						return C_no_port;
 				}
 				catch{
-					return C_no_hidd;
+					return C_no_port;
 				}
 			}
 
@@ -432,7 +432,7 @@ namespace Dyno
 		public int CmdSend(int ComNumber, int Cmd, int WrLen, ref int[] RdBuf, int RdLen, int TimeOut, bool AnswerChksumVerify, int Ecu)
 		{
 			int val, answer;
-			bool answeR;
+			bool ok;
             TimeOut = TimeOut + 240;
 			val = SetTimeOut(ComNumber, ref TimeOut);
 			if (val != 1)
@@ -461,8 +461,8 @@ namespace Dyno
 				if ((val += 1) > 3)
 					return answer;
 				RxBufferClear();
-                answeR = WriteReport(ComNumber, Buf, Buf.Length);
-                if (answeR == false)
+                ok = WriteReport(ComNumber, Buf, Buf.Length);
+                if (ok == false)
 					return C_Error;
 				else
 				{
@@ -472,14 +472,14 @@ namespace Dyno
 					{
 						try
 						{
-                            answeR = ReadReport(ref RdBuf, ref dim_rBuf, AnswerChksumVerify, TimeOut);
+                            ok = ReadReport(ref RdBuf, ref dim_rBuf, AnswerChksumVerify, TimeOut);
 						}
 						catch
 						{
 							return C_Error;
 						}
 
-                        if (answeR == false || dim_rBuf != RdLen)
+                        if (ok == false || dim_rBuf != RdLen)
 						{
                             answer = C_Error;
 						}
@@ -495,7 +495,7 @@ namespace Dyno
 					}
 				}
 			}
-            if (answeR == false)
+            if (ok == false)
 			{
 				answer = 6;
                 return C_Error;
