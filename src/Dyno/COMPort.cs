@@ -82,7 +82,7 @@ namespace Dyno
                     if (Com.BytesToRead != 0)
                     {
                         Com.Read(inbuf, 0, 1);
-                        buf[i] = System.Convert.ToInt32(inbuf[0]);
+                        buf[i] = inbuf[0];
                         i++;
                         // The idle counter restarts on each byte, so wait bounds the gap between
                         // bytes, not the whole read.
@@ -208,7 +208,6 @@ namespace Dyno
         internal bool COMPortsFind(ref string[] ports, ref int[] numbers )
         //********************************************************************
         {
-            int n;
             int k;
             string p; 
             RegistryKey rk=null;
@@ -242,10 +241,9 @@ namespace Dyno
                     }
                     tmpnumbers[i] = System.Convert.ToInt32(tmpports[i]);
 
-                    n = hardware[i].Length;
                     // Keeps the value name from its ninth character on; a name shorter than 8
                     // characters throws and the whole search returns false.
-                    hardware[i] = hardware[i].Substring(8, n - 8);
+                    hardware[i] = hardware[i].Substring(8);
                 }
 
                 k = 1;

@@ -36,7 +36,7 @@ namespace Dyno
                 string BinSeed = ToBinary(seed);
                 string par_swap = BinSeed.Substring(0, 4);
                 BinSeed = BinSeed.Substring(4, 4) + par_swap;
-                long seedn = Convert.ToInt32(Convert.ToInt64(BinSeed, 2).ToString());
+                long seedn = Convert.ToInt64(BinSeed, 2);
                 // make striped seed post
 
                 seedn = Convert.ToInt64(BinValue, 2) ^ seedn;
@@ -53,16 +53,14 @@ namespace Dyno
             try // Exception handling block
             {
                 string carattere = "";
-                string primo_carattere;
                 int dim_testo = 0;
                 string asc = "";
                 dim_testo = testo.Length;
                 for (int k = 0; k < dim_testo; k++)
                 {
                     carattere = testo.Substring(k, 1);
-                    primo_carattere = carattere.Substring(0, 1);
                     int dec;
-                    dec = Convert.ToInt32(System.Text.Encoding.GetEncoding(1252).GetBytes(primo_carattere)[0]);
+                    dec = System.Text.Encoding.GetEncoding(1252).GetBytes(carattere)[0];
                     dec = dec ^ 0xAA;
                     asc += Convert.ToChar(dec).ToString();
                 }

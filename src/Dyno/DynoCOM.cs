@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Windows;
 
 namespace Dyno
 {
@@ -110,7 +109,7 @@ namespace Dyno
 
 		public int CMD_UpgradeAT32_send_page_DYRA(ref int ComP, int TimeOut, int page,ref bool lastpage)
 		{
-			int key,val, rval;
+			int key,val;
 			int[] Payload = new int[131];
 
             val = SetTimeOut(ComP, ref TimeOut);
@@ -134,18 +133,18 @@ namespace Dyno
                 }
                 key = Crypt.MakeKey();
                 Payload[0] = key;
-                Crypt.Crypt(0 + page_r, key);
+                Crypt.Crypt(page_r, key);
                 Payload[1] = page_r;
 
                 ccx = page_r;
-                int k = 0 + page_r * 0x80;
+                int k = page_r * 0x80;
                 for (int n = 0; n < 0x80; n++)
                 {
                     int hh = Convert.ToInt32("0x" + DataFlash[k + n], 16);
                     Payload[2 + n] = hh;
                     ccx = ccx + hh;
                 }
-                ccx = int.Parse(ccx.ToString()) % 256;
+                ccx = ccx % 256;
                 Payload[0x80 + 2] = Convert.ToInt32(ccx);
 
                 WriteReport(ComP, Payload, Payload.Length);
@@ -156,7 +155,6 @@ namespace Dyno
                     int[] rdDecBuf = new int[0x80];
                     int cc_checksum = page_r;
                     dim_rBuf = 0;
-                    string xx;
                     try
                     {
                         ReadReport(ref RdBuf, ref dim_rBuf, true, TimeOut);
@@ -190,8 +188,7 @@ namespace Dyno
                         bool mismatch = false;
                         for (int z = 0; z < 0x80; z++)
                         {
-                            xx = RdBuf[z + 1].ToString();
-                            rdDecBuf[z] = Convert.ToInt32(xx);
+                            rdDecBuf[z] = RdBuf[z + 1];
                             int hh = Convert.ToInt32("0x" + DataFlash[k + z], 16);
                             if (rdDecBuf[z] != hh)
                             {
@@ -211,7 +208,7 @@ namespace Dyno
                         if (mismatch)
                             continue;
 
-                        cc_checksum = int.Parse(cc_checksum.ToString()) % 256;
+                        cc_checksum = cc_checksum % 256;
 
                         if (ccx != cc_checksum)
                         {
@@ -284,13 +281,12 @@ namespace Dyno
 			{
 				sum += Buf[k];
 			}
-            return int.Parse(sum.ToString()) % 256;
+            return sum % 256;
 		}
 		
 		public bool ReadReport(ref int[] Buf, ref int Len, bool checksum, int wait)
 		{
-            byte[] Buf2 =new byte[32]; 
-            double ChecksumV = 0;
+            int ChecksumV = 0;
 
 			if (ComPresent && Com.Read(ref Buf,ref  Len, wait) == false)
 			{
@@ -308,7 +304,7 @@ namespace Dyno
 							{
 								ChecksumV += Buf[i];
 							}
-							ChecksumV = int.Parse(ChecksumV.ToString()) % 256;
+							ChecksumV = ChecksumV % 256;
 
 							if (Buf[ Buf.Length - 1] != ChecksumV)
 							{

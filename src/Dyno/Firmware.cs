@@ -69,7 +69,6 @@ namespace Dyno
                 }
 				
 				val2 = 0;
-				int cc_er=0;
 
                 while (!end)
 				{
@@ -78,7 +77,6 @@ namespace Dyno
 						val2 = DCom.CMD_UpgradeAT32_send_page_DYRA(ref ComP, wait, PagesSent,ref end);
 						if (val2 != 0)
 						{
-							cc_er +=1;
                             DCom.SetBaud(57600);
                             DCom.COMClose();    													
                             return ret;
