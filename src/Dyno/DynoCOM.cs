@@ -78,7 +78,7 @@ namespace Dyno
                 }
                 catch
                 {
-                    return 1;
+                    return C_Error;
                 }
 
                 if (rval == 0)
@@ -434,7 +434,7 @@ namespace Dyno
 			if (val != 1)
 				return val;
 			val = 0;
-			answer = 1;
+			answer = C_Error;
 			int[] Buf = new int[WrLen];
 			int dim_rBuf = 0;
 
@@ -463,7 +463,7 @@ namespace Dyno
 				else
 				{
 					if (RdLen == 0)
-						return 0;//C_OK;
+						return C_OK;
 					else
 					{
 						try

@@ -30,16 +30,16 @@ namespace Dyno
 
                 if (!DCom.COMOpen(ComP))
 				{
-					return 2;
+					return RetCodes.RET__ERROR_COM;
 				}
 
                 if (DCom.LoadFileFlash(FilePath, ref dimDataFlash) == false)
 				{
                     DCom.COMClose();
-                    return 4;
+                    return RetCodes.RET__ERROR_FILE_LOADING;
 				}
 				
-				int ret = 5;
+				int ret = RetCodes.RET__ERROR_PREPARE_CMD;
 
                 int val2 = 0;
 
@@ -88,7 +88,7 @@ namespace Dyno
 					{
                         DCom.SetBaud(57600);
                         DCom.COMClose();							
-						return 1;
+						return RetCodes.RET__ERROR_NOT_SPECIFIED;
 					}
 				}
 			}
@@ -96,13 +96,13 @@ namespace Dyno
 			{
                 DCom.SetBaud(57600);
                 DCom.COMClose();				
-				return 1;
+				return RetCodes.RET__ERROR_NOT_SPECIFIED;
 			}
 
             DCom.SetBaud(57600);
             DCom.COMClose();
 			
-			return 0;
+			return RetCodes.RET__OK;
 		}
 		
 		
@@ -122,7 +122,7 @@ namespace Dyno
 				
 				if (DCom.COMOpen(ComP) == false)
 				{
-					return 2; //no control
+					return RetCodes.RET__ERROR_COM; //no control
 				}
 				DCom.SetBaud(57600);
 
@@ -142,11 +142,11 @@ namespace Dyno
 						Ver.Month = RdBuf[4].ToString("D2");
 						Ver.Year = RdBuf[5].ToString("D2");
                         Dyn3FwType();
-						answ = 0;
+						answ = RetCodes.RET__OK;
 					}
 					else
 					{
-						answ = 3;					
+						answ = RetCodes.RET__ERROR_FW_READING;					
 					}
 				}
 				else //dyra
@@ -160,17 +160,17 @@ namespace Dyno
 						Ver.Number		= RdBuf[1].ToString("X2");
 						Ver.Month		= RdBuf[2].ToString("D2");
 						Ver.Year		= RdBuf[3].ToString("D2");
-						answ = 0;
+						answ = RetCodes.RET__OK;
 					}						
 					else
 					{
-						answ = 3;
+						answ = RetCodes.RET__ERROR_FW_READING;
 					}
 				}
 			}
 			catch
 			{
-                answ = 1;//io_error
+                answ = RetCodes.RET__ERROR_NOT_SPECIFIED;//io_error
 			}
 
             DCom.COMClose();
